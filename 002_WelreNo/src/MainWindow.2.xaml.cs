@@ -407,7 +407,7 @@ namespace Signage_Player_WPF
             {
                 var state = new
                 {
-                    suppressed = true,
+                    suppress_auto_restart = true,
                     reason = reason,
                     updated_at = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")
                 };

@@ -664,7 +664,7 @@ public partial class MainWindow : Window
                 0,
                 path,
                 false,
-                onStarted: _ =>
+                onEnded: _ =>
                 {
                     Dispatcher.BeginInvoke(new Action(() =>
                     {
@@ -678,7 +678,7 @@ public partial class MainWindow : Window
                         EndInterruptAndResume(forceRestart: true);
                     }));
                 },
-                onEnded: () =>
+                onFailed: () =>
                 {
                     Dispatcher.BeginInvoke(new Action(() =>
                     {
@@ -792,7 +792,7 @@ public partial class MainWindow : Window
         _currentPath = null;
         _currentIsVideo = false;
         UpdateStatusOverlayIfVisible();
-        WritePlayerState(isPlaying: false);
+        WritePlayerState(force: false);
     }
 
     private static string PlayerStatePath => Path.Combine(App.InstallRoot, "player_state.json");
