@@ -148,17 +148,18 @@ namespace Signage_Player_WPF
             border.Child = grid;
             double fs = Math.Max(10, (quad ? h / 2.0 : h) / 14);
 
+            void Style(TextBlock tb, double size, bool bold)
+            {
+                tb.Foreground = Brushes.White;
+                tb.FontSize = size;
+                tb.FontWeight = bold ? FontWeights.Bold : FontWeights.Normal;
+                tb.Margin = new Thickness(4, 0, 4, 0);
+                tb.VerticalAlignment = VerticalAlignment.Center;
+            }
+
             foreach (var place in places)
             {
                 var ui = new WeatherFrameUi();
-                void Style(TextBlock tb, double size, bool bold)
-                {
-                    tb.Foreground = Brushes.White;
-                    tb.FontSize = size;
-                    tb.FontWeight = bold ? FontWeights.Bold : FontWeights.Normal;
-                    tb.Margin = new Thickness(4, 0, 4, 0);
-                    tb.VerticalAlignment = VerticalAlignment.Center;
-                }
                 Style(ui.TitleMain, fs, true);
                 Style(ui.TitleSub, fs, false);
                 Style(ui.Updated, fs * 0.7, false);
