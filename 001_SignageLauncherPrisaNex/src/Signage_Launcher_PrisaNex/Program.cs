@@ -13,7 +13,7 @@ namespace Signage_Launcher_PrisaNex
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
 
         private const string Usage =
-            "使い方: Signage_Launcher_PrisaNex.exe [--service | dev-status | dev-enable [--reason TEXT] | dev-disable --hours N [--reason TEXT]]";
+            "使い方: Signage_Launcher_PrisaNex.exe [--tray | --service | dev-status | dev-enable [--reason TEXT] | dev-disable --hours N [--reason TEXT]]";
 
         [STAThread]
         public static int Main(string[] args)
@@ -22,6 +22,12 @@ namespace Signage_Launcher_PrisaNex
             string command = args.Length > 0 ? args[0].Trim().ToLowerInvariant() : "";
             switch (command)
             {
+                case "":
+                case "--tray":
+                    // ログや状態ファイルはインストールフォルダからの相対パスで書く
+                    Directory.SetCurrentDirectory(installRoot);
+                    using (var tray = new LauncherTray(installRoot)) tray.Run();
+                    return 0;
                 case "--service":
                     LauncherService.Run(args, installRoot);
                     return 0;
