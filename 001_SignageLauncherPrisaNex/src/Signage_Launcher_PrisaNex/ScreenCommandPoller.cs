@@ -111,8 +111,7 @@ namespace Signage_Launcher_PrisaNex
                         (ok, message) = (true, "Player を再起動");
                         break;
                     case "volume":
-                        int percent = value.ValueKind == JsonValueKind.Number ? value.GetInt32()
-                            : int.Parse(value.ValueKind == JsonValueKind.String ? value.GetString()! : "x");
+                        int percent = value.ValueKind == JsonValueKind.String ? int.Parse(value.GetString()!) : value.GetInt32();
                         ok = SetVolume?.Invoke(percent) ?? false;
                         message = ok ? $"音量を {percent} に設定" : "音量を設定できない";
                         break;
