@@ -109,7 +109,7 @@ namespace Signage_Launcher_PrisaNex.Tests
             var text = LauncherTray.StatusText();
             Assert.Contains("端末ID: dev-77", text);
             Assert.Contains(deploy, text);
-            Assert.Contains("mode: ", text);
+            Assert.Contains("モード: service", text);
         }
 
         public void Dispose()

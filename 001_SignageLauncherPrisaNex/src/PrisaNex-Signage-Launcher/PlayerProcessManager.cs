@@ -128,6 +128,9 @@ public class PlayerProcessManager : IPlayerControl
         return Process.GetProcessesByName(_playerProcessName).Any(p => !p.HasExited);
     }
 
+    /// <summary>動いている Player のプロセスが終わるまで待つ（最長 timeout）。</summary>
+    public bool WaitForPlayerExit(TimeSpan timeout) => new RemotePlayerControl(_playerProcessName).WaitForPlayerExit(timeout);
+
     public void StopPlayer()
     {
         StopPlayerInternal(false, "");

@@ -1,3 +1,5 @@
+using System;
+
 namespace Signage_Launcher_PrisaNex
 {
     /// <summary>遠隔操作（screen_commands）が Player に対して行う操作。</summary>
@@ -5,5 +7,6 @@ namespace Signage_Launcher_PrisaNex
     {
         void StartPlayer();
         void RestartPlayer();
+        bool WaitForPlayerExit(TimeSpan timeout);
     }
 }

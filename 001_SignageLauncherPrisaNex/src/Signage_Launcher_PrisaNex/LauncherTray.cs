@@ -17,7 +17,6 @@ namespace Signage_Launcher_PrisaNex
     {
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
 
-        private readonly string _installRoot;
         private readonly string _configPath;
         private readonly AppSettings _settings;
         private readonly PlayerProcessManager _player;
@@ -27,7 +26,6 @@ namespace Signage_Launcher_PrisaNex
 
         public LauncherTray(string installRoot)
         {
-            _installRoot = installRoot;
             _configPath = Path.Combine(installRoot, "appsettings.json");
             _settings = Program.LoadSettingsSafe(_configPath);
             _player = new PlayerProcessManager(Path.Combine(installRoot, "Signage_Player_PrisaNex.exe"),

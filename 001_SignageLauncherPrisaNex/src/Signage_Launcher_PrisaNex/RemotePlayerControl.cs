@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 using NAudio.CoreAudioApi;
 
@@ -42,6 +43,16 @@ namespace Signage_Launcher_PrisaNex
                 }
                 catch { }
             }
+        }
+
+        /// <summary>Player のプロセスがなくなるまで待つ（最長 timeout）。なくなれば true。</summary>
+        public bool WaitForPlayerExit(TimeSpan timeout)
+        {
+            for (var until = DateTime.UtcNow + timeout; Process.GetProcessesByName(_playerProcessName).Length > 0; Thread.Sleep(200))
+            {
+                if (DateTime.UtcNow >= until) return false;
+            }
+            return true;
         }
 
         public static bool SetVolume(int percent)

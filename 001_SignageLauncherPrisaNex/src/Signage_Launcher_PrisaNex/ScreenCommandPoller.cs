@@ -102,9 +102,16 @@ namespace Signage_Launcher_PrisaNex
                         (ok, message) = (true, "Player を起動");
                         break;
                     case "stop":
-                    case "reboot":
                         WriteLastCommand(command, id);
                         (ok, message) = (true, "Player へ指示: " + command);
+                        break;
+                    case "reboot":
+                        // Player は reboot で終了し、トレイが起動し直す。次の Player が同じ reboot で
+                        // 終了し続けないよう、終了を見届けてから同じ command_id の start に置き換える。
+                        WriteLastCommand(command, id);
+                        ok = _player.WaitForPlayerExit(TimeSpan.FromSeconds(30));
+                        WriteLastCommand("start", id);
+                        message = ok ? "Player へ指示: reboot → start" : "Player が 30 秒以内に終了しない（start に置き換え）";
                         break;
                     case "restart":
                         _player.RestartPlayer();
