@@ -184,12 +184,11 @@ public partial class MainWindow : Window
         if (_uiInitialized) return;
         _uiInitialized = true;
 
+        _vlcAbPlayer = new VlcAbPlayer(Dispatcher, VideoViewA, VideoViewB);
+        _vlcPages = new LibVLC("--no-video-title-show", "--quiet");
         _settingsWatcher.Start();
         ApplyWindowBounds(_settingsWatcher.Current);
         ApplyPageSize(_settingsWatcher.Current);
-
-        _vlcAbPlayer = new VlcAbPlayer(Dispatcher, VideoViewA, VideoViewB);
-        _vlcPages = new LibVLC("--no-video-title-show", "--quiet");
 
         ProcessLastCommand(_settingsWatcher.Current?.LastCommand);
 

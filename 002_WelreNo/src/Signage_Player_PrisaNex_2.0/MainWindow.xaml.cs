@@ -39,7 +39,7 @@ namespace Signage_Player_WPF
 
             var next = (_pageIndex + 1) % _pages.Count;
             // 단일 페이지 루프: 같은 페이지를 다시 그리지 않고 페이지 타이머만 재시작한다.
-            if (_pages.Count == 1 && _pageIndex >= 0 && next == _pageIndex)
+            if (_pages.Count == 1 && _isPlaying && _pageIndex >= 0 && next == _pageIndex)
             {
                 var singlePage = _pages[_pageIndex];
                 var pageSec = singlePage.PageDurationSec > 0 ? singlePage.PageDurationSec : 10;
