@@ -150,7 +150,7 @@ namespace Signage_Player_WPF
         /// <summary>
         /// 次メディアへ進む（割り込み再生中はそちらを優先）
         /// </summary>
-        private void ShowNextMedia(bool tryUsePreload = false)
+        private void ShowNextMedia(bool tryUsePreload = false, int failedInRow = 0)
         {
             if (TryGetActiveInterrupt(_settingsWatcher.Current, out var interrupt))
             {
@@ -207,7 +207,9 @@ namespace Signage_Player_WPF
             {
                 PlayerLog.Error("PLAYBACK", ex.ToString());
                 _isPlaying = false;
-                ShowNextMedia(false);
+                // 全件読めない時は待機画面へ（次のプレイリスト確認で再試行）
+                if (failedInRow + 1 >= _playlist.Count) ShowStandby();
+                else ShowNextMedia(false, failedInRow + 1);
                 return;
             }
 

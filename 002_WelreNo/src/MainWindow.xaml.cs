@@ -106,6 +106,7 @@ public partial class MainWindow : Window
     private bool _currentIsVideo;
     private bool _inInterrupt;
     private string? _interruptKey;
+    private string? _failedInterruptKey;
     private const uint SWP_NOZORDER = 0x0004;
     private const uint SWP_NOACTIVATE = 0x0010;
     private const uint SWP_SHOWWINDOW = 0x0040;
@@ -380,6 +381,7 @@ public partial class MainWindow : Window
         else if (command.Equals("start", StringComparison.OrdinalIgnoreCase))
         {
             _commandStop = false;
+            _interruptKey = null; // stop で消した割り込みを出し直す
             WritePlayerState(false);
 
             // ★START受信時の生存確認
@@ -517,7 +519,7 @@ public partial class MainWindow : Window
         return false;
     }
 
-    private static bool TryGetActiveInterrupt(AppSettingsModel? settings, out InterruptPlayInfo info)
+    private bool TryGetActiveInterrupt(AppSettingsModel? settings, out InterruptPlayInfo info)
     {
         info = new InterruptPlayInfo();
 
@@ -558,7 +560,7 @@ public partial class MainWindow : Window
         info.EndAt = end;
         info.MediaType = t;
         info.Key = $"{t}|{path}|{intr.StartAtJst}|{intr.EndAtJst}";
-        return true;
+        return info.Key != _failedInterruptKey; // 読めなかった画像の割り込みは通常放送へ戻す
     }
 
     private void InterruptTick()
@@ -643,6 +645,7 @@ public partial class MainWindow : Window
             catch (Exception ex)
             {
                 PlayerLog.Warn("INTERRUPT", "image load failed: " + ex.Message);
+                _failedInterruptKey = intr.Key;
                 EndInterruptAndResume(forceRestart: true);
             }
         }

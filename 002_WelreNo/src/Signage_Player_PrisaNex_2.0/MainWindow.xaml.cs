@@ -294,6 +294,7 @@ namespace Signage_Player_WPF
                         _pageFramePlaylistTimers.Add(ft);
 
                         var idx = 0;
+                        var ownsAudio = false;
 
                         Action playCurrent = () =>
                         {
@@ -326,8 +327,8 @@ namespace Signage_Player_WPF
                                 _pageFramePlaylistMedias.Add(media);
                                 player.Media = media;
 
-                                var useAudio = !audioAssigned;
-                                if (useAudio) audioAssigned = true;
+                                var useAudio = ownsAudio || !audioAssigned;
+                                if (useAudio) audioAssigned = ownsAudio = true;
                                 player.Volume = useAudio ? 100 : 0;
 
                                 image.Visibility = Visibility.Collapsed;

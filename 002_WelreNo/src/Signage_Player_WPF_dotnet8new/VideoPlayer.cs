@@ -209,6 +209,8 @@ namespace Signage_Player_WPF
                 _prerollTimer?.Stop();
                 try
                 {
+                    _media.Pause();
+                    _media.Position = TimeSpan.Zero;
                     _isPrepared = true;
                     _onPrepared?.Invoke();
                 }
@@ -262,6 +264,7 @@ namespace Signage_Player_WPF
             SetSilent(false);
             StopAllTimers();
             SetupEndFallbackOrMaxTimeout();
+            _media.Play();
         }
 
         /// <summary>従来互換。内部で Prepare + StartPrepared を使用する。</summary>
