@@ -132,6 +132,7 @@ namespace SignageAgentPrisaNex.Tests
             }
             Assert.Contains("[CMD] Set volume: 40", output.ToString());
             Assert.Contains("[CMD] Set brightness: 70", output.ToString());
+            Assert.False(File.Exists(_queuePath), "command_queue.json was not consumed");
         }
 
         public void Dispose()

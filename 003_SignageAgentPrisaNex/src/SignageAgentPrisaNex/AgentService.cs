@@ -139,6 +139,7 @@ namespace SignageAgentPrisaNex
                 if (File.Exists(cmdPath))
                 {
                     var raw = File.ReadAllText(cmdPath, Encoding.UTF8);
+                    File.Delete(cmdPath); // 読んだキューは消費済み（次の周期で再適用しない）
                     var commands = JsonSerializer.Deserialize<CommandItem[]>(raw);
                     if (commands != null)
                     {
