@@ -181,17 +181,15 @@ namespace SignageAgentPrisaNex
             };
 
             var (deviceId, authToken, apiBaseUrl) = ResolveAgentConfig();
-            string deviceIdJson;
             if (string.IsNullOrWhiteSpace(deviceId))
             {
                 Console.WriteLine($"[{snapshot.Timestamp}] device_id unset, skip");
                 return;
             }
-            deviceIdJson = deviceId;
 
             var payload = new
             {
-                device_id = deviceIdJson,
+                device_id = deviceId,
                 auth_token = string.IsNullOrWhiteSpace(authToken) ? null : authToken,
                 cpu_usage = snapshot.CpuUsage,
                 memory_usage = snapshot.MemoryUsage,

@@ -42,7 +42,7 @@ namespace SignageAgentPrisaNex
                 var brightness = new ManagementClass("WmiMonitorBrightness");
                 brightness.Scope = new ManagementScope(@"\\.\root\wmi");
                 foreach (ManagementObject obj in brightness.GetInstances())
-                    return Convert.ToInt32(((ManagementObject)obj)["CurrentBrightness"]);
+                    return Convert.ToInt32(obj["CurrentBrightness"]);
             }
             catch { }
             return null;
