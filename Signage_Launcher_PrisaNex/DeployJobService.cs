@@ -181,7 +181,7 @@ namespace Signage_Launcher_PrisaNex
                             var mediaId = media.TryGetProperty("media_id", out var mid) ? mid.GetInt32() : 0;
                             var fileName = media.TryGetProperty("file_name", out var fn) ? fn.GetString() : null;
                             var downloadUrl = media.TryGetProperty("download_url", out var du) ? du.GetString() : null;
-                            var expectedContentLength = media.TryGetProperty("file_size", out var fs) && fs.ValueKind == JsonValueKind.Number
+                            var expectedSize = media.TryGetProperty("file_size", out var fs) && fs.ValueKind == JsonValueKind.Number
                                 ? (fs.TryGetInt64(out var len) ? len : 0L) : 0L;
 
                             var safeFileName = string.IsNullOrWhiteSpace(fileName) ? "" : Path.GetFileName(fileName.Trim());
@@ -204,19 +204,19 @@ namespace Signage_Launcher_PrisaNex
                             if (File.Exists(localPath))
                             {
                                 var localSize = new FileInfo(localPath).Length;
-                                if (expectedContentLength <= 0 || localSize == expectedContentLength)
+                                if (expectedSize <= 0 || localSize == expectedSize)
                                 {
                                     Log("[DEPLOY_JOB] メディアファイル既存。スキップ: " + safeFileName);
                                     downloadedCount++; // スキップした場合でも完了カウントに含める
                                     continue;
                                 }
-                                Log($"[DEPLOY_JOB] 既存ファイルのサイズ不一致（{localSize} / {expectedContentLength}）。取り直す: {safeFileName}");
+                                Log($"[DEPLOY_JOB] 既存ファイルのサイズ不一致（{localSize} / {expectedSize}）。取り直す: {safeFileName}");
                             }
 
                             // 1件ごとに数回リトライしながらダウンロード。失敗したら古い番組表のまま配信を止めず再試行する。
                             try
                             {
-                                await DownloadWithRetryAsync(downloadUrl, localPath, expectedContentLength);
+                                await DownloadWithRetryAsync(downloadUrl, localPath, expectedSize);
                             }
                             catch (Exception dlEx)
                             {
@@ -258,9 +258,9 @@ namespace Signage_Launcher_PrisaNex
                                 keepHtml.Add(safeFn);
                                 Log("[DEPLOY_JOB] HTML コンテンツを展開: " + safeFn + " -> " + dir);
                             }
-                            catch (Exception hex)
+                            catch (Exception htmlEx)
                             {
-                                Log("[DEPLOY_JOB] HTML コンテンツの展開に失敗: " + safeFn + " - " + hex.Message);
+                                Log("[DEPLOY_JOB] HTML コンテンツの展開に失敗: " + safeFn + " - " + htmlEx.Message);
                                 try { File.Delete(localHtml); } catch { }
                                 ScheduleRetry(jobId);
                                 await NotifyProgressAsync(jobId, "error", null, "HTML コンテンツの展開に失敗: " + safeFn + "（再試行します。それまで旧内容を再生）");
@@ -372,7 +372,7 @@ namespace Signage_Launcher_PrisaNex
                 return true;
             }
 
-            var currentPlaylistId = GetCurrentScheduleItem(scheduleEl);
+            var currentPlaylistId = GetCurrentPlaylistId(scheduleEl);
             var newPlaylist = new List<PlaylistItemForPlayer>();
 
             if (currentPlaylistId.HasValue && itemsByPl.TryGetProperty(currentPlaylistId.Value.ToString(), out var itemsArr))
@@ -425,7 +425,7 @@ namespace Signage_Launcher_PrisaNex
                 return true;
             }
 
-            var currentPlaylistId = GetCurrentScheduleItem(scheduleEl);
+            var currentPlaylistId = GetCurrentPlaylistId(scheduleEl);
             var newPages = new List<AppSettings.PageForPlayer>();
 
             if (currentPlaylistId.HasValue && pagesByPl.TryGetProperty(currentPlaylistId.Value.ToString(), out var pagesArr))
@@ -493,7 +493,7 @@ namespace Signage_Launcher_PrisaNex
                                 LoopMode = frameEl.TryGetProperty("loop_mode", out var lm) ? (lm.GetString() ?? "stop") : "stop",
                                 Audio = frameEl.TryGetProperty("audio", out var au) && au.ValueKind == JsonValueKind.True,
                                 Z = frameEl.TryGetProperty("z", out var zEl) ? zEl.GetInt32() : 0,
-                                Fit = frameEl.TryGetProperty("fit", out var ftEl) ? (ftEl.GetString() ?? "uniform") : "uniform"
+                                Fit = frameEl.TryGetProperty("fit", out var fitEl) ? (fitEl.GetString() ?? "uniform") : "uniform"
                             });
                         }
                     }
@@ -556,7 +556,7 @@ namespace Signage_Launcher_PrisaNex
                 if (root.TryGetProperty("schedule", out var sched))
                 {
                     var pv = TryGetString(sched, "plan_version") ?? "";
-                    var pid = GetCurrentScheduleItem(sched);
+                    var pid = GetCurrentPlaylistId(sched);
                     var k = pv + "|" + (pid.HasValue ? pid.Value.ToString() : "none");
                     // plan_version が無い旧データは差分判定を取らない（毎回反映＝べき等）
                     if (!string.IsNullOrEmpty(pv) && k == _lastAppliedKey) return;
@@ -642,13 +642,13 @@ namespace Signage_Launcher_PrisaNex
                     if ((g?.Fit ?? "") != (h?.Fit ?? "")) return false;
                     if ((g?.TextContent ?? "") != (h?.TextContent ?? "")) return false;
                     var pa = g?.PlaylistItems ?? new List<PlaylistItemForPlayer>();
-                    var sap = h?.PlaylistItems ?? new List<PlaylistItemForPlayer>();
-                    if (pa.Count != sap.Count) return false;
+                    var pb = h?.PlaylistItems ?? new List<PlaylistItemForPlayer>();
+                    if (pa.Count != pb.Count) return false;
                     for (int p = 0; p < pa.Count; p++)
                     {
-                        if ((pa[p]?.Type ?? "") != (sap[p]?.Type ?? "")) return false;
-                        if ((pa[p]?.File ?? "") != (sap[p]?.File ?? "")) return false;
-                        if ((pa[p]?.DurationSec ?? 0) != (sap[p]?.DurationSec ?? 0)) return false;
+                        if ((pa[p]?.Type ?? "") != (pb[p]?.Type ?? "")) return false;
+                        if ((pa[p]?.File ?? "") != (pb[p]?.File ?? "")) return false;
+                        if ((pa[p]?.DurationSec ?? 0) != (pb[p]?.DurationSec ?? 0)) return false;
                     }
                 }
             }
@@ -763,7 +763,7 @@ namespace Signage_Launcher_PrisaNex
         /// items を順に見て、最初に該当した枠を採用する（日付指定枠は対象日のみ、週枠は期間内のみ）
         /// 該当枠が無い場合は null
         /// </summary>
-        private static int? GetCurrentScheduleItem(JsonElement scheduleEl)
+        private static int? GetCurrentPlaylistId(JsonElement scheduleEl)
         {
             if (!scheduleEl.TryGetProperty("items", out var itemsEl))
             {
