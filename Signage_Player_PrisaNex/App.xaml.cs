@@ -12,7 +12,7 @@ public partial class App : System.Windows.Application
 
     protected override void OnStartup(System.Windows.StartupEventArgs e)
     {
-        // v2.5.1-ALPHA: クラッシュ原因をファイル保存
+        // クラッシュ原因をファイル保存
         System.AppDomain.CurrentDomain.UnhandledException += (_, ev) =>
             CrashReport.Write("AppDomain", ev.ExceptionObject as Exception, ev.IsTerminating);
         DispatcherUnhandledException += (_, ev) =>
@@ -29,7 +29,7 @@ public partial class App : System.Windows.Application
         base.OnStartup(e);
         var win = new MainWindow();
 
-        // v1.9.0: appsettings.json からウィンドウ位置・サイズを取得
+        // appsettings.json からウィンドウ位置・サイズを取得
         // 未設定時はデフォルト（X=0, Y=0, W=1920, H=1080）
         try
         {

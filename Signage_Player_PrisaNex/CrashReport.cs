@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace Signage_Player_WPF;
 
 /// <summary>
-/// v2.5.1-ALPHA: 未処理例外を exe のあるフォルダの crash/ へ専用ファイルで残す。
+/// 未処理例外を exe のあるフォルダの crash/ へ専用ファイルで残す。
 /// </summary>
 public static class CrashReport
 {

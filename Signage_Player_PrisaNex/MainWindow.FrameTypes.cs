@@ -169,7 +169,7 @@ namespace Signage_Player_WPF
                             if (nextItems != null)
                                 ApplyTickerItemsToTracks(ui, settings, nextItems);
                             else
-                                ApplyTickerTextToTracks(ui, nextText);               // ÊóßÊñπÂºèÔºàfallbackÁî®Ôºâ
+                                ApplyTickerTextToTracks(ui, nextText);               // 旧方式（fallback用）
 
                             ui.LastText = nextText;
 

@@ -24,9 +24,9 @@ namespace Signage_Player_WPF
         private void ShowNextPage()
         {
             // Interrupt는 페이지보다 우선한다.
-            if (TryGetActiveInterrupt(_settingsWatcher.Current, out var it))
+            if (TryGetActiveInterrupt(_settingsWatcher.Current, out var interrupt))
             {
-                EnsureInterruptPlaying(it!);
+                EnsureInterruptPlaying(interrupt);
                 return;
             }
 
@@ -64,9 +64,9 @@ namespace Signage_Player_WPF
             StopAndClearPage();
 
             _pageGeneration++;
-            _pageWeatherCts = new System.Threading.CancellationTokenSource();
+            _pageWidgetCts = new System.Threading.CancellationTokenSource();
             var currentGen = _pageGeneration;
-            var weatherCt = _pageWeatherCts.Token;
+            var widgetCt = _pageWidgetCts.Token;
 
             bool audioAssigned = false;
             int videoCount = 0;
@@ -358,7 +358,7 @@ namespace Signage_Player_WPF
                                 }
 
                                 var sec = item?.DurationSec ?? 0;
-                                if (sec <= 0) sec = 5;
+                                if (sec <= 0) sec = DefaultImageDurationSec;
                                 ft.Interval = TimeSpan.FromSeconds(sec);
                                 ft.Start();
                             }
@@ -407,7 +407,7 @@ namespace Signage_Player_WPF
                 {
                     try
                     {
-                        var panel = CreateWeatherFrame(x, y, w, h, frame.Z, frame.TextContent, currentGen, weatherCt);
+                        var panel = CreateWeatherFrame(x, y, w, h, frame.Z, frame.TextContent, currentGen, widgetCt);
                         PageCanvas.Children.Add(panel);
                         _pageElements.Add(panel);
                         PlayerLog.Info("FRAME_START", $"page={capturedPage.PageId} frame={frame.FrameId} type=weather raw_type={type}");
@@ -421,7 +421,7 @@ namespace Signage_Player_WPF
                 {
                     try
                     {
-                        var panel = CreateTickerFrame(x, y, w, h, frame.Z, frame.TextContent, currentGen, weatherCt);
+                        var panel = CreateTickerFrame(x, y, w, h, frame.Z, frame.TextContent, currentGen, widgetCt);
                         PageCanvas.Children.Add(panel);
                         _pageElements.Add(panel);
                         PlayerLog.Info("FRAME_START", $"page={capturedPage.PageId} frame={frame.FrameId} type=ticker raw_type={type}");
@@ -435,7 +435,7 @@ namespace Signage_Player_WPF
                 {
                     try
                     {
-                        var panel = CreateClockFrame(x, y, w, h, frame.Z, frame.TextContent, currentGen, weatherCt);
+                        var panel = CreateClockFrame(x, y, w, h, frame.Z, frame.TextContent, currentGen, widgetCt);
                         PageCanvas.Children.Add(panel);
                         _pageElements.Add(panel);
                         PlayerLog.Info("FRAME_START", $"page={capturedPage.PageId} frame={frame.FrameId} type=clock raw_type={type}");

@@ -217,7 +217,7 @@ namespace Signage_Player_WPF
             VideoViewA.Visibility = System.Windows.Visibility.Collapsed;
             VideoViewB.Visibility = System.Windows.Visibility.Collapsed;
 
-            _imageTimer.Interval = TimeSpan.FromSeconds(entry.DurationSec > 0 ? entry.DurationSec : 5);
+            _imageTimer.Interval = TimeSpan.FromSeconds(entry.DurationSec > 0 ? entry.DurationSec : DefaultImageDurationSec);
             _imageTimer.Stop();
             _imageTimer.Start();
 

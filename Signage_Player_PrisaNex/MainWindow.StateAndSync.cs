@@ -103,9 +103,9 @@ namespace Signage_Player_WPF
         {
             _pageTimer.Stop();
             _videoSyncTimer.Stop();
-            try { _pageWeatherCts?.Cancel(); } catch { }
-            try { _pageWeatherCts?.Dispose(); } catch { }
-            _pageWeatherCts = null;
+            try { _pageWidgetCts?.Cancel(); } catch { }
+            try { _pageWidgetCts?.Dispose(); } catch { }
+            _pageWidgetCts = null;
 
             foreach (var t in _pageTickerTimers)
                 try { t.Stop(); } catch { }

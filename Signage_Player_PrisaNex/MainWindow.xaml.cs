@@ -96,7 +96,7 @@ public partial class MainWindow : Window
     private readonly List<MediaPlayer> _pageFramePlaylistPlayers = new();
     private readonly List<Media> _pageFramePlaylistMedias = new();
     private HtmlFrameConfig? _activeHtmlCfg;
-    private CancellationTokenSource? _pageWeatherCts;
+    private CancellationTokenSource? _pageWidgetCts;
     private int _pageGeneration;
     private readonly WeatherForecastClient _weatherClient = new();
     private DateTime _lastPlayerStateWriteUtc = DateTime.MinValue;
@@ -240,20 +240,20 @@ public partial class MainWindow : Window
         var s = _settingsWatcher.Current;
         if (s == null) return;
 
-        var h = new WindowInteropHelper(this).Handle;
-        if (h == IntPtr.Zero) return;
+        var hwnd = new WindowInteropHelper(this).Handle;
+        if (hwnd == IntPtr.Zero) return;
 
         int x = s.ScreenX;
         int y = s.ScreenY;
         int w = s.ScreenWidth;
-        int hh = s.ScreenHeight;
+        int height = s.ScreenHeight;
 
         Left = x;
         Top = y;
         Width = w;
-        Height = hh;
+        Height = height;
 
-        MoveWindow(h, x, y, w, hh, true);
+        MoveWindow(hwnd, x, y, w, height, true);
     }
 
     private void LogWindowAndChildHwnds(string tag)
@@ -551,15 +551,15 @@ public partial class MainWindow : Window
         if (start.HasValue && now < start.Value) return false;
         if (end.HasValue && now >= end.Value) return false;
 
-        string t = (intr.MediaType ?? "").Trim().ToLowerInvariant();
-        if (t != "image") t = "video";
+        string mediaType = (intr.MediaType ?? "").Trim().ToLowerInvariant();
+        if (mediaType != "image") mediaType = "video";
 
         info.Path = path;
-        info.IsVideo = (t == "video");
+        info.IsVideo = (mediaType == "video");
         info.StartAt = start;
         info.EndAt = end;
-        info.MediaType = t;
-        info.Key = $"{t}|{path}|{intr.StartAtJst}|{intr.EndAtJst}";
+        info.MediaType = mediaType;
+        info.Key = $"{mediaType}|{path}|{intr.StartAtJst}|{intr.EndAtJst}";
         return info.Key != _failedInterruptKey; // 読めなかった画像の割り込みは通常放送へ戻す
     }
 

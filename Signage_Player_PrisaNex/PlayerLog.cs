@@ -8,11 +8,11 @@ public static class PlayerLog
 {
     private static readonly string LogPath = "player_wpf.log";
 
-    // Â∏∏ÈßêÂûã„Ç≠„É•„Éº
+    // 常駐型キュー
     private static readonly BlockingCollection<string> _queue =
         new BlockingCollection<string>();
 
-    // Â∏∏ÈßêÂûã Writer Thread
+    // 常駐型 Writer Thread
     private static readonly System.Threading.Thread _writerThread;
 
     static PlayerLog()
@@ -34,7 +34,7 @@ public static class PlayerLog
             }
             catch
             {
-                // „É≠„Ç∞Êõ∏„ÅçËæº„Åø„Ç®„É©„Éº„ÅØÁÑ°Ë¶ñÔºàÂÜçÂ∏∞Á¶ÅÊ≠¢Ôºâ
+                // ログ書き込みエラーは無視（再帰禁止）
             }
         }
     }
@@ -59,7 +59,7 @@ public static class PlayerLog
         }
         catch (InvalidOperationException)
         {
-            // CompleteAdding() ÂÆüË°åÂæå„ÅØÁÑ°Ë¶ñÔºàÁµÇ‰∫ÜÊôÇ„Å® log ÂëºÂá∫ÂÅ¥„ÅÆÁ´∂ÂêàÂõûÈÅøÔºâ
+            // CompleteAdding() 実行後は無視（終了時と log 呼出側の競合回避）
         }
     }
 }

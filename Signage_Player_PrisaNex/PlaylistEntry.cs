@@ -7,5 +7,5 @@ public sealed class PlaylistEntry
 {
 	public string Path { get; set; } = "";
 	public bool IsVideo { get; set; }
-	public int DurationSec { get; set; }  // ÁîªÂÉèÊôÇ„ÅÆË°®Á§∫Áßí
+	public int DurationSec { get; set; }  // 画像時の表示秒
 }

@@ -59,7 +59,7 @@ namespace Signage_Player_WPF
             var today = now.ToString("yyyy-MM-dd");
             var nowT = new TimeSpan(now.Hour, now.Minute, now.Second);
 
-            // Êõú„Éì„ÉÉ„ÉàÔºàÊúà..Êó•Ôºâ: 0..6 => 1..64
+            // 曜ビット（月..日）: 0..6 => 1..64
             // DateTime.DayOfWeek: Sunday=0..Saturday=6
             int dowIndex = ((int)now.DayOfWeek == 0) ? 6 : (int)now.DayOfWeek - 1; // Monday=0..Sunday=6
             int dowBit = 1 << dowIndex;
@@ -68,7 +68,7 @@ namespace Signage_Player_WPF
             {
                 if ((it.weekdays_mask & dowBit) == 0) continue;
 
-                // Êó•‰ªòÂà§ÂÆöÔºàÂÑ™ÂÖ à target_date > ÊúüÈñì start/endÔºâ
+                // 日付判定（優先 target_date > 期間 start/end）
                 if (!string.IsNullOrWhiteSpace(it.target_date))
                 {
                     if (!string.Equals(today, it.target_date, StringComparison.Ordinal)) continue;
@@ -79,7 +79,7 @@ namespace Signage_Player_WPF
                         (!string.IsNullOrEmpty(_schedule.end_date) && string.CompareOrdinal(today, _schedule.end_date) > 0)) continue;
                 }
 
-                // ÊôÇÈñìÂà§ÂÆöÔºàstart <= now < endÔºâ
+                // 時間判定（start <= now < end）
                 if (TimeSpan.TryParse(it.start_time, out var s1)
                     && TimeSpan.TryParse(it.end_time, out var s2))
                 {
@@ -132,7 +132,7 @@ namespace Signage_Player_WPF
             public string start_time { get; set; } = "";
             public string end_time { get; set; } = "";
 
-            public int weekdays_mask { get; set; } = 127; // Êó¢ÂÆöÔºöÂÖ®ÊõúÊó•
+            public int weekdays_mask { get; set; } = 127; // 既定：全曜日
 
             public object timeslots_json { get; set; }
         }
