@@ -95,7 +95,7 @@ namespace Signage_Player_WPF
             var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
             timer.Tick += (_, _) => UpdateClock();
             timer.Start();
-            _pageTickerTimers.Add(timer);
+            _pageWidgetTimers.Add(timer);
 
             return border;
         }
@@ -150,7 +150,7 @@ namespace Signage_Player_WPF
                 if (root.TryGetProperty("sep", out var sep) && sep.ValueKind == JsonValueKind.String)
                     settings.Sep = NormalizeTickerSep(sep.GetString());
 
-                // V2: 区切り文字フォント色（帯が暗いときに見やすくする既定）
+                // 区切り文字フォント色（帯が暗いときに見やすくする既定）
                 if (root.TryGetProperty("sep_font_color", out var sepFc) && sepFc.ValueKind == JsonValueKind.String)
                 {
                     var hex = (sepFc.GetString() ?? "").Trim();
@@ -163,7 +163,7 @@ namespace Signage_Player_WPF
                     if (v > 0) settings.MaxItems = Math.Max(1, Math.Min(50, v));
                 }
 
-                // title のみは 0.11 で廃止（環境に残っていても title_desc とみなす）
+                // title のみは廃止（環境に残っていても title_desc とみなす）
                 settings.ContentMode = "title_desc";
 
                 if (root.TryGetProperty("desc_max_len", out var dl) && dl.ValueKind == JsonValueKind.Number)
@@ -196,7 +196,7 @@ namespace Signage_Player_WPF
                     if (!string.IsNullOrEmpty(hex)) settings.BgColor = hex;
                 }
 
-                // V2: ティッカー左端ラベル
+                // ティッカー左端ラベル
                 if (root.TryGetProperty("label_enabled", out var leProp))
                 {
                     if (leProp.ValueKind == JsonValueKind.True || leProp.ValueKind == JsonValueKind.False)
@@ -225,7 +225,7 @@ namespace Signage_Player_WPF
                     if (!string.IsNullOrEmpty(hex)) settings.LabelFontColor = hex;
                 }
 
-                // V2-12: タイトル
+                // タイトル
                 if (root.TryGetProperty("title_font_size", out var tfProp) && tfProp.ValueKind == JsonValueKind.Number)
                 {
                     var v = tfProp.GetInt32();
@@ -237,14 +237,14 @@ namespace Signage_Player_WPF
                     if (!string.IsNullOrEmpty(hex)) settings.TitleFontColor = hex;
                 }
 
-                // V2-12: 出典
+                // 出典
                 if (root.TryGetProperty("source_font_size", out var sfProp) && sfProp.ValueKind == JsonValueKind.Number)
                 {
                     var v = sfProp.GetInt32();
                     if (v > 0) settings.SourceFontSize = Math.Max(8, Math.Min(200, v));
                 }
 
-                // V2-12: 概要
+                // 概要
                 if (root.TryGetProperty("desc_font_size", out var dfProp) && dfProp.ValueKind == JsonValueKind.Number)
                 {
                     var v = dfProp.GetInt32();

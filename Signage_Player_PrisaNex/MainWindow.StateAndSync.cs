@@ -107,9 +107,9 @@ namespace Signage_Player_WPF
             try { _pageWidgetCts?.Dispose(); } catch { }
             _pageWidgetCts = null;
 
-            foreach (var t in _pageTickerTimers)
+            foreach (var t in _pageWidgetTimers)
                 try { t.Stop(); } catch { }
-            _pageTickerTimers.Clear();
+            _pageWidgetTimers.Clear();
 
             foreach (var t in _pageImageTimers)
                 try { t.Stop(); } catch { }
@@ -213,14 +213,12 @@ namespace Signage_Player_WPF
         // ====================================================
         private void StartTwoVideosSimultaneously(VideoView view1, MediaPlayer player1, VideoView view2, MediaPlayer player2)
         {
-            var syncPlayer1 = player1;
-            var syncPlayer2 = player2;
             bool firedV1 = false, firedV2 = false;
 
             Action tryStart = () =>
             {
                 if (firedV1 && firedV2 && _isPlaying)
-                    syncPlayer1.Time = 0;
+                    player1.Time = 0;
             };
 
             RoutedEventHandler h1 = null, h2 = null;
@@ -231,23 +229,23 @@ namespace Signage_Player_WPF
             if (loaded1 && loaded2)
             {
                 // Both already loaded — fire in order without handlers
-                try { syncPlayer1.Play(); } catch { }
+                try { player1.Play(); } catch { }
                 firedV1 = true;
-                try { syncPlayer2.Play(); } catch { }
+                try { player2.Play(); } catch { }
                 firedV2 = true;
                 if (firedV1 && firedV2 && _isPlaying)
-                    syncPlayer1.Time = 0;
+                    player1.Time = 0;
                 return;
             }
 
             h1 = (s, e) =>
             {
-                if (!firedV1) { firedV1 = true; try { syncPlayer1.Play(); } catch { } tryStart(); }
+                if (!firedV1) { firedV1 = true; try { player1.Play(); } catch { } tryStart(); }
                 view1.Loaded -= h1;
             };
             h2 = (s, e) =>
             {
-                if (!firedV2) { firedV2 = true; try { syncPlayer2.Play(); } catch { } tryStart(); }
+                if (!firedV2) { firedV2 = true; try { player2.Play(); } catch { } tryStart(); }
                 view2.Loaded -= h2;
             };
 
@@ -255,8 +253,8 @@ namespace Signage_Player_WPF
             if (!loaded2) view2.Loaded += h2;
 
             // Fire already-loaded views immediately, handlers cover the rest
-            if (loaded1 && !firedV1) { firedV1 = true; try { syncPlayer1.Play(); } catch { } }
-            if (loaded2 && !firedV2) { firedV2 = true; try { syncPlayer2.Play(); } catch { } }
+            if (loaded1 && !firedV1) { firedV1 = true; try { player1.Play(); } catch { } }
+            if (loaded2 && !firedV2) { firedV2 = true; try { player2.Play(); } catch { } }
             tryStart();
         }
     }

@@ -148,7 +148,7 @@ namespace Signage_Player_WPF
             border.Child = grid;
             double fs = Math.Max(10, (quad ? h / 2.0 : h) / 14);
 
-            void Style(TextBlock tb, double size, bool bold)
+            void ApplyTextStyle(TextBlock tb, double size, bool bold)
             {
                 tb.Foreground = Brushes.White;
                 tb.FontSize = size;
@@ -160,12 +160,12 @@ namespace Signage_Player_WPF
             foreach (var place in places)
             {
                 var ui = new WeatherFrameUi();
-                Style(ui.TitleMain, fs, true);
-                Style(ui.TitleSub, fs, false);
-                Style(ui.Updated, fs * 0.7, false);
-                Style(ui.CurrentTemp, fs * 2.4, true);
-                Style(ui.CurrentText, fs * 1.2, false);
-                Style(ui.Error, fs * 0.7, false);
+                ApplyTextStyle(ui.TitleMain, fs, true);
+                ApplyTextStyle(ui.TitleSub, fs, false);
+                ApplyTextStyle(ui.Updated, fs * 0.7, false);
+                ApplyTextStyle(ui.CurrentTemp, fs * 2.4, true);
+                ApplyTextStyle(ui.CurrentText, fs * 1.2, false);
+                ApplyTextStyle(ui.Error, fs * 0.7, false);
                 ui.TitleMain.Text = "天気";
                 ui.TitleSub.Text = place;
                 ui.CurrentIcon.Width = ui.CurrentIcon.Height = fs * 3;
@@ -259,7 +259,7 @@ namespace Signage_Player_WPF
                 if (ui.X <= -(ui.TextWidth + ui.Gap)) ui.X += ui.TextWidth + ui.Gap;
                 LayoutTickerTracks(ui, (int)ui.ViewportWidth, h);
             };
-            _pageTickerTimers.Add(ui.AnimTimer);
+            _pageWidgetTimers.Add(ui.AnimTimer);
             ui.AnimTimer.Start();
 
             _ = RunTickerFrameAsync(ui, settings, ct, pageGen);

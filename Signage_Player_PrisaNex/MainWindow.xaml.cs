@@ -90,7 +90,7 @@ public partial class MainWindow : Window
     /// <summary>ページ常時動画・フレーム音声用 MediaPlayer（グローバル VLC 束ねとは別）</summary>
     private readonly List<MediaPlayer> _pagePlayers = new();
     private readonly List<Media> _pageMedias = new();
-    private readonly List<DispatcherTimer> _pageTickerTimers = new();
+    private readonly List<DispatcherTimer> _pageWidgetTimers = new();
     private readonly List<DispatcherTimer> _pageImageTimers = new();
     private readonly List<DispatcherTimer> _pageFramePlaylistTimers = new();
     private readonly List<MediaPlayer> _pageFramePlaylistPlayers = new();

@@ -19,7 +19,7 @@ namespace Signage_Player_WPF
         // 終了検出・フォールバック用
         private readonly DispatcherTimer _endFallbackTimer;
         private readonly DispatcherTimer _maxDurationTimer;
-        // 定数（即値禁止ルール遵守）
+        // 定数
         private const int StartTimeoutMs = 2000;
         private const int StartWatchIntervalMs = 100;
         private const int EndFallbackIntervalMs = 500;
@@ -341,6 +341,6 @@ namespace Signage_Player_WPF
         }
 
         private static readonly TimeSpan MinValidDuration = TimeSpan.FromSeconds(1);
-        private static readonly TimeSpan MaxValidDuration = TimeSpan.FromHours(2);
+        private static readonly TimeSpan MaxValidDuration = TimeSpan.FromHours(MaxDurationHours);
     }
 }

@@ -419,13 +419,13 @@ namespace Signage_Player_WPF
         }
 
         // Logs both views' opacity and both players' state around a swap.
-        private void LogSwapState(string phase, int activeIndex, int preloadIndex)
+        private void LogSwapState(string phase, int activeIndex, int inactiveIndex)
         {
             try
             {
                 string stateA = _playerA.State.ToString();
                 string stateB = _playerB.State.ToString();
-                PlayerLog.Info("VLC_SWAP", $"{phase} active={activeIndex} preload={preloadIndex} A.Opacity={_viewA.Opacity} B.Opacity={_viewB.Opacity} A.State={stateA} B.State={stateB}");
+                PlayerLog.Info("VLC_SWAP", $"{phase} active={activeIndex} preload={inactiveIndex} A.Opacity={_viewA.Opacity} B.Opacity={_viewB.Opacity} A.State={stateA} B.State={stateB}");
             }
             catch (Exception e)
             {
@@ -483,9 +483,9 @@ namespace Signage_Player_WPF
                         preloadPlayer.SetPause(true);
                         _preloadPausedAtFirstFrame = true;
                     }
-                    catch (Exception probe)
+                    catch (Exception ex)
                     {
-                        PlayerLog.Warn("VLC_PRELOAD", "pause failed: " + probe.Message);
+                        PlayerLog.Warn("VLC_PRELOAD", "pause failed: " + ex.Message);
                     }
                 }
                 _preloadReady = true;

@@ -15,7 +15,7 @@ public class PageModel
 
 /// <summary>
 /// appsettings.json の "playlist": null / 文字列などの不正な形でも
-/// 安全な List に正規化する（v1.9.3）。
+/// 安全な List に正規化する。
 /// </summary>
 public class PlaylistConverter : JsonConverter<List<PlaylistItemModel>>
 {
@@ -93,7 +93,7 @@ public class AppSettingsModel
     [JsonPropertyName("last_command")]
     public string LastCommand { get; set; } = "";
 
-    // ── v1.20: 割り込み再生（無い場合は従来どおり playlist のみ）
+    // ── 割り込み再生（無い場合は従来どおり playlist のみ）
     [JsonPropertyName("interrupt")]
     public InterruptModel? Interrupt { get; set; }
 
@@ -107,7 +107,7 @@ public class AppSettingsModel
     }
 
     /// <summary>
-    /// appsettings.json の空 / 不整合で致命停止を防ぐ（v1.9.3）。
+    /// appsettings.json の空 / 不整合で致命停止を防ぐ。
     /// </summary>
     public static AppSettingsModel? Load(string path)
     {
@@ -116,8 +116,7 @@ public class AppSettingsModel
         {
             var raw = File.ReadAllText(path);
             if (string.IsNullOrWhiteSpace(raw)) throw new InvalidDataException("appsettings が空");
-            var parsed = JsonSerializer.Deserialize<AppSettingsModel>(raw);
-            return parsed;
+            return JsonSerializer.Deserialize<AppSettingsModel>(raw);
         }
         catch (Exception ex)
         {

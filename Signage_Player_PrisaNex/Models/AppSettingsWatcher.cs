@@ -4,7 +4,7 @@ using System.Windows.Threading;
 
 namespace Signage_Player_WPF;
 
-/// <summary>appsettings.json の変更を監視する FileWatcher。</summary>
+/// <summary>appsettings.json の変更を監視する FileSystemWatcher。</summary>
 public class AppSettingsWatcher
 {
     private readonly string _path;
@@ -13,8 +13,8 @@ public class AppSettingsWatcher
     private System.IO.FileSystemWatcher? _watcher;
     private AppSettingsModel? _current;
 
-    // v1.9.5: 再読込を 500ms デバウンスして CPU スパイクを防止
-    // v1.9.6 A-1: 定期ポーリング（Watcher 欠損対策）
+    // 再読込を 500ms デバウンスして CPU スパイクを防止
+    // 定期ポーリング（Watcher 欠損対策）
     private System.Windows.Threading.DispatcherTimer? _debounceTimer;
     private const int DebounceMs = 500;
     private System.Windows.Threading.DispatcherTimer? _pollTimer;
@@ -78,7 +78,7 @@ public class AppSettingsWatcher
             Reload();
         };
 
-        // v1.9.6 A-3: Created / Renamed も拾って再読込を確実化
+        // Created / Renamed も拾って再読込を確実化
         FileSystemEventHandler h = (_, _) => ScheduleReload();
         _watcher.Changed += h;
         _watcher.Created += h;
@@ -118,7 +118,7 @@ public class AppSettingsWatcher
         var previous = Current;
         if (previous != null && SettingsContentEquals(previous, result))
         {
-            // v1.7.7: Watcher / Poll の連射で内容未変更なら SettingsChanged を出さない。
+            // Watcher / Poll の連射で内容未変更なら SettingsChanged を出さない。
             // 毎回の再描画・再読込を防ぐ。
             return;
         }
@@ -128,7 +128,7 @@ public class AppSettingsWatcher
         SettingsChanged?.Invoke(result);
     }
 
-    /// <summary>実運用に効く項目だけ比較（全文比較は不要）。v1.7.7。</summary>
+    /// <summary>実運用に効く項目だけ比較（全文比較は不要）。</summary>
     private static bool SettingsContentEquals(AppSettingsModel a, AppSettingsModel b)
     {
         if (a.ScreenWidth != b.ScreenWidth || a.ScreenHeight != b.ScreenHeight
@@ -180,7 +180,7 @@ public class AppSettingsWatcher
         return true;
     }
 
-    /// <summary>last_command の単純値と JSON オブジェクト双方の形式を受け付ける（v1.7.7）。</summary>
+    /// <summary>last_command の単純値と JSON オブジェクト双方の形式を受け付ける。</summary>
     public static string? ParseCommand(string lastCommand)
     {
         if (string.IsNullOrWhiteSpace(lastCommand)) return null;

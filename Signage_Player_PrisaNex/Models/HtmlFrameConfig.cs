@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace Signage_Player_WPF;
 
 /// <summary>
-/// v2.5.0-ALPHA: HTML（type=html）フレームの設定。
+/// HTML（type=html）フレームの設定。
 /// fixed（固定秒）は呼出し側で attract へ丸める。
 /// </summary>
 public sealed class HtmlFrameConfig
