@@ -10,12 +10,12 @@ using System.Windows.Controls;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 
-// De HTML tegel: één WebView2 per HTML-tegel. Alle tegels delen één
-// WebView2-omgeving met een gezamenlijke UserDataFolder onder de installatiemap.
+// HTML タイル: HTML タイル 1 つにつき WebView2 を 1 つ。全タイルが、インストールフォルダ配下の
+// 共通 UserDataFolder を使う 1 つの WebView2 環境を共有する。
 //
-// Veiligheid: virtuele hostnaam (folder WORDT een HTTPS-site, geen file://),
-// navigatie/popup/permission/download geblokkeerd, devtools uit. De pagina
-// communiceert via platte JSON-postMessages.
+// 安全: 仮想ホスト名（フォルダを HTTPS サイトにする。file:// は使わない）、
+// ナビゲーション/ポップアップ/権限/ダウンロードは遮断、devtools は無効。ページとは
+// 素の JSON の postMessage でやり取りする。
 namespace Signage_Player_WPF
 {
     public sealed class HtmlFrameHost : IDisposable
@@ -33,7 +33,7 @@ namespace Signage_Player_WPF
 
         public WebView2 View { get; }
 
-        // Pagina-signalen: interactie gezien / klaar / intentionele zwart.
+        // ページからの合図: 操作あり / 終了 / 意図的な黒画面。
         public event Action Interaction;
         public event Action Ended;
         public event Action<bool> IntentionalBlack;
@@ -86,8 +86,8 @@ namespace Signage_Player_WPF
 
             c.NavigationStarting += (_, e) =>
             {
-                // Alleen de interne host; al het andere (externe links,
-                // about:blank, ...) wordt geblokkeerd.
+                // 内部ホストのみ。それ以外（外部リンク、
+                // about:blank など）は遮断する。
                 if (!e.Uri.StartsWith(allowedPrefix, StringComparison.OrdinalIgnoreCase))
                 {
                     e.Cancel = true;
@@ -100,8 +100,8 @@ namespace Signage_Player_WPF
                     && !e.Uri.StartsWith("about:", StringComparison.OrdinalIgnoreCase))
                     e.Cancel = true;
             };
-            c.NewWindowRequested += (_, e) => e.Handled = true;       // popups onderdrukken
-            c.PermissionRequested += (_, e) => e.State = CoreWebView2PermissionState.Deny; // geen camera/mic/geo
+            c.NewWindowRequested += (_, e) => e.Handled = true;       // ポップアップを抑止
+            c.PermissionRequested += (_, e) => e.State = CoreWebView2PermissionState.Deny; // カメラ/マイク/位置情報は許可しない
             c.DownloadStarting += (_, e) => e.Cancel = true;
             c.ProcessFailed += (_, e) =>
                 PlayerLog.Warn("HTML_PROCESS", $"kind={e.ProcessFailedKind} reason={e.Reason}");
@@ -119,7 +119,7 @@ namespace Signage_Player_WPF
             catch (Exception ex) { PlayerLog.Warn("HTML_POST", ex.Message); }
         }
 
-        // Pre-geserialiseerde JSON verzenden.
+        // JsonObject を JSON のまま送る。
         void PostRaw(JsonObject obj)
         {
             if (_disposed || View.CoreWebView2 == null) return;
@@ -167,7 +167,7 @@ namespace Signage_Player_WPF
             return ((s?.ApiBaseUrl ?? "").Trim().TrimEnd('/'), s?.DeviceId ?? "", s?.AuthToken ?? "");
         }
 
-        // Lottery-verzoeken van de pagina lopen via de native player.
+        // ページからの抽選要求はネイティブのプレイヤーを通して処理する。
         async Task LotteryAsync(JsonObject msg, bool draw)
         {
             string requestId = msg["requestId"]?.GetValue<string>() ?? "";

@@ -23,7 +23,7 @@ namespace Signage_Player_WPF
     {
         private void ShowNextPage()
         {
-            // Interrupt는 페이지보다 우선한다.
+            // 割り込みはページより優先する。
             if (TryGetActiveInterrupt(_settingsWatcher.Current, out var interrupt))
             {
                 EnsureInterruptPlaying(interrupt);
@@ -38,7 +38,7 @@ namespace Signage_Player_WPF
             }
 
             var next = (_pageIndex + 1) % _pages.Count;
-            // 단일 페이지 루프: 같은 페이지를 다시 그리지 않고 페이지 타이머만 재시작한다.
+            // 単一ページのループ: 同じページを描き直さず、ページタイマーだけ再始動する。
             if (_pages.Count == 1 && _isPlaying && _pageIndex >= 0 && next == _pageIndex)
             {
                 var singlePage = _pages[_pageIndex];
@@ -71,7 +71,7 @@ namespace Signage_Player_WPF
             bool audioAssigned = false;
             int videoCount = 0;
             var videoPlayers = new List<(VideoView View, LibVLCSharp.Shared.MediaPlayer Player)>();
-            // 페이지에 프레임 플레이리스트가 있으면 일반 video 프레임은 소리를 내지 않는다.
+            // ページにフレームプレイリストがあれば、通常の video フレームは音を出さない。
             bool anyFramePlaylist = capturedPage.Frames.Any(fr =>
             {
                 if (fr == null) return false;
@@ -99,7 +99,7 @@ namespace Signage_Player_WPF
                 if (frame == null) continue;
                 var type = frame.Type ?? "";
                 var typeNorm = type.Trim().ToLowerInvariant();
-                // 관리자에서 Type이 date/weather/ticker(대소문자 등)로 저장돼도 TextContent JSON의 widget으로 렌더링한다.
+                // 管理画面で Type が date/weather/ticker（大文字小文字の違いなど）で保存されても、TextContent JSON の widget で描画する。
                 try
                 {
                     var tc = (frame.TextContent ?? "").Trim();
@@ -123,7 +123,7 @@ namespace Signage_Player_WPF
                 }
                 catch
                 {
-                    // JSON이 깨져도 기존 Type 값으로 계속 진행한다.
+                    // JSON が壊れていても、元の Type の値で続ける。
                 }
 
                 var x = frame.X;
@@ -526,15 +526,15 @@ namespace Signage_Player_WPF
                         var path = Path.IsPathRooted(frame.File) ? frame.File : Path.Combine(MediaBase, frame.File);
                         var fit = (frame.Fit ?? "uniform").Trim().ToLowerInvariant();
                         ApplyVideoFit(player, w, h, fit);
-                        // 프레임 플레이리스트가 없을 때만, 오디오=ON인 첫 video 프레임이 소리를 낸다.
+                        // フレームプレイリストが無いときだけ、オーディオ=ON の最初の video フレームが音を出す。
                         var useAudio = !anyFramePlaylist && frame.Audio && !audioAssigned;
                         if (useAudio) audioAssigned = true;
-                        // VLC Volume는 0~100 기준. 음소거는 0 (loop 프레임까지 동일 정책).
+                        // VLC の Volume は 0〜100。ミュートは 0（ループするフレームも同じ方針）。
                         player.Volume = useAudio ? 100 : 0;
 
                         if (string.Equals(frame.LoopMode, "loop", StringComparison.OrdinalIgnoreCase))
                         {
-                            // 안정적인 루프: playlist 대신 EndReached에서 Stop 후 Media를 같은 파일로 다시 생성/재생
+                            // 安定したループ: playlist ではなく、EndReached で Stop してから同じファイルで Media を作り直して再生
                             player.EndReached += (_, _) =>
                             {
                                 Dispatcher.BeginInvoke(new Action(() =>
@@ -555,7 +555,7 @@ namespace Signage_Player_WPF
                             };
                         }
 
-                        // Media를 EndReached 람다 밖에서 1회 생성해 페이지 정리(StopAndClearPage) 전까지 유지.
+                        // Media は EndReached のラムダの外で 1 回だけ作り、ページの片付け（StopAndClearPage）まで持つ。
                         var media = new Media(_vlcPages, path, FromType.FromPath);
                         _pageMedias.Add(media);
                         player.Media = media;
