@@ -21,6 +21,7 @@ namespace Signage_Launcher_PrisaNex
             }
             if (reader.TokenType != JsonTokenType.StartArray)
             {
+                reader.Skip();
                 return new List<PlaylistItemForPlayer>();
             }
             var list = new List<PlaylistItemForPlayer>();
@@ -33,6 +34,12 @@ namespace Signage_Launcher_PrisaNex
                 if (reader.TokenType == JsonTokenType.String)
                 {
                     // 文字列要素は読み飛ばす
+                    continue;
+                }
+                if (reader.TokenType == JsonTokenType.StartArray)
+                {
+                    // 入れ子の配列も読み飛ばす
+                    reader.Skip();
                     continue;
                 }
                 if (reader.TokenType == JsonTokenType.StartObject)

@@ -295,7 +295,7 @@ namespace Signage_Launcher_PrisaNex
                             Log("[DEPLOY_JOB] plan_cache を保存: " + _planCacheFile);
                         }
                     }
-                    catch (Exception pex) { Log("[DEPLOY_JOB] plan_cache 保存失敗: " + pex.Message); }
+                    catch (Exception pex) { Log("[DEPLOY_JOB] plan_cache 保存失敗: " + pex.Message); throw; }
 
                     _lastAppliedKey = ""; // 番組表を受け取ったので、ApplyFromPlanCache の差分判定をリセット（同じキーでも appsettings を反映させる）
                     ApplyPlaylistToAppsettings(root, jobId);
@@ -995,6 +995,7 @@ namespace Signage_Launcher_PrisaNex
         {
             _pollTimer?.Change(Timeout.Infinite, Timeout.Infinite);
             _pollTimer?.Dispose();
+            _scheduleApplyTimer.Dispose();
         }
     }
 }

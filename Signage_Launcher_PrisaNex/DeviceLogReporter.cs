@@ -55,7 +55,7 @@ namespace Signage_Launcher_PrisaNex
         }
 
         /// <summary>
-        /// ログを収集して送信。成功時はクラッシュダンプを sent/ へ移す（対象は新しい順に最大 5 件）。
+        /// ログを収集して送信。成功時は添付できたクラッシュダンプを sent/ へ移す（対象は新しい順に最大 5 件）。
         /// </summary>
         public async Task<bool> UploadAsync(string kind, string summary, int? exitCode = null, long? commandId = null)
         {
@@ -121,7 +121,7 @@ namespace Signage_Launcher_PrisaNex
                 {
                     string sentDir = Path.Combine(CrashDir, "sent");
                     Directory.CreateDirectory(sentDir);
-                    foreach (var p in crashFiles)
+                    foreach (var p in crashFiles.Where(p => files.ContainsKey("crash/" + Path.GetFileName(p))))
                     {
                         try { File.Move(p, Path.Combine(sentDir, Path.GetFileName(p)), true); } catch { }
                     }

@@ -125,7 +125,7 @@ public class PlayerProcessManager : IPlayerControl
         }
 
         // 保持プロセスが死んでいても、外部起動の Player があれば「起動中」とみなす
-        return Process.GetProcessesByName(_playerProcessName).Any(p => !p.HasExited);
+        return Process.GetProcessesByName(_playerProcessName).Count(p => { using (p) return !p.HasExited; }) > 0;
     }
 
     /// <summary>動いている Player のプロセスが終わるまで待つ（最長 timeout）。</summary>

@@ -77,10 +77,10 @@ namespace Signage_Launcher_PrisaNex
 
         public static bool IsRunningInSession(string processName, uint sessionId)
         {
-            return Process.GetProcessesByName(processName).Any(p =>
+            return Process.GetProcessesByName(processName).Count(p =>
             {
-                try { return p.SessionId == sessionId; } catch { return false; }
-            });
+                using (p) try { return p.SessionId == sessionId; } catch { return false; }
+            }) > 0;
         }
 
         public static bool StartInActiveSession(string exe, string args, string workDir, out string err)

@@ -96,6 +96,24 @@ namespace Signage_Launcher_PrisaNex.Tests
             Assert.Empty(AppSettings.Load(_config).Playlist);
         }
 
+        [Fact]
+        public void PlanCacheThatCannotBeSavedIsReportedAsError()
+        {
+            Directory.CreateDirectory(Path.Combine(_root, "plan_cache.json"));
+            Serve();
+            var error = _cms.WaitFor("deploy_progress_notify.php", e => e.GetProperty("status").GetString() != "downloading", 90);
+            Assert.Equal("error", error.GetProperty("status").GetString());
+        }
+
+        [Fact]
+        public void StoppedServiceNoLongerAppliesThePlanCache()
+        {
+            File.WriteAllText(Path.Combine(_root, "plan_cache.json"), Job);
+            new DeployJobService(AppSettings.Load(_config), _config).Stop();
+            Thread.Sleep(17000);
+            Assert.Empty(AppSettings.Load(_config).Playlist);
+        }
+
         public void Dispose()
         {
             _service?.Stop();

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
@@ -65,6 +66,18 @@ namespace Signage_Launcher_PrisaNex.Tests
             Assert.Equal("dev-9", loaded.DeviceId);
             Assert.Equal(AppSettings.DefaultApiBaseUrl, loaded.ApiBaseUrl);
             Assert.Contains("dev-9", File.ReadAllText(path));
+        }
+
+        [Theory]
+        [InlineData("{\"file\":\"a.png\"}", "")]
+        [InlineData("[[{\"file\":\"a.png\"}],\"x\",{\"file\":\"b.png\"}]", "b.png")]
+        public void PlaylistKeepsOnlyItsObjectsAndTheRestOfTheSettingsLoads(string playlist, string files)
+        {
+            var path = Path.Combine(_root, "appsettings.json");
+            File.WriteAllText(path, "{\"device_id\":\"dev-9\",\"playlist\":" + playlist + "}");
+            var loaded = AppSettings.Load(path);
+            Assert.Equal("dev-9", loaded.DeviceId);
+            Assert.Equal(files, string.Join(",", loaded.Playlist.Select(p => p.File)));
         }
 
         [Theory]
