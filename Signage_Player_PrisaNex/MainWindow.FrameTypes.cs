@@ -154,7 +154,7 @@ namespace Signage_Player_WPF
                             }
                         }
                     }
-                    catch { }
+                    catch (JsonException) { throw new Exception("rss_api_invalid_json"); }
 
                     if (!string.IsNullOrWhiteSpace(nextText))
                     {

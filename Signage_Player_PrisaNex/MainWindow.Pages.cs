@@ -77,7 +77,6 @@ namespace Signage_Player_WPF
                 if (fr == null) return false;
                 var frType = (fr.Type ?? "").Trim().ToLowerInvariant();
                 if (frType == "frame_playlist" || frType == "playlist") return true;
-                if (!string.IsNullOrWhiteSpace(frType)) return false;
                 var frContent = (fr.TextContent ?? "").Trim();
                 if (!frContent.StartsWith("{", StringComparison.Ordinal)) return false;
                 try
@@ -304,7 +303,10 @@ namespace Signage_Player_WPF
                             var file = item?.File ?? "";
                             if (string.IsNullOrWhiteSpace(file))
                             {
-                                idx = (idx + 1) % items.Count;
+                                // 空の項目は飛ばす（Tick ですぐ次へ進む）
+                                ft.Stop();
+                                ft.Interval = TimeSpan.FromMilliseconds(100);
+                                ft.Start();
                                 return;
                             }
 

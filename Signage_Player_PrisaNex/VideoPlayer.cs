@@ -265,6 +265,8 @@ namespace Signage_Player_WPF
             StopAllTimers();
             SetupEndFallbackOrMaxTimeout();
             _media.Play();
+            _startTimeoutTimer.Start();
+            _startWatchTimer.Start();
         }
 
         /// <summary>従来互換。内部で Prepare + StartPrepared を使用する。</summary>

@@ -65,6 +65,8 @@ namespace Signage_Player_WPF
         // Consecutive failure count; from the third failure on, the failure callback
         // is delayed with a growing back-off.
         private int _consecutiveFailures = 0;
+        // PlayThis / StopBoth ごとに進める。遅らせた失敗通知が古い再生のものなら捨てる
+        private int _playGeneration = 0;
 
         private DispatcherTimer _endGuardTimer = new DispatcherTimer();
         private bool _endedDispatched;
@@ -171,7 +173,8 @@ namespace Signage_Player_WPF
             if (cb == null) return;
             if (_consecutiveFailures >= 3)
             {
-                Task.Delay(Math.Min(30000, 1000 * (_consecutiveFailures - 2))).ContinueWith(_ => _dispatcher.InvokeAsync(cb));
+                int gen = _playGeneration;
+                Task.Delay(Math.Min(30000, 1000 * (_consecutiveFailures - 2))).ContinueWith(_ => _dispatcher.InvokeAsync(() => { if (gen == _playGeneration) cb(); }));
             }
             else
             {
@@ -290,6 +293,7 @@ namespace Signage_Player_WPF
         {
             _onEnded = onEnded;
             _onFailed = onFailed;
+            _playGeneration++;
             _endedDispatched = false;
             _failureDispatched = false;
             _endGuardTimer.Stop();
@@ -521,12 +525,15 @@ namespace Signage_Player_WPF
             catch (Exception ex)
             {
                 PlayerLog.Error("VLC_PLAY", ex.ToString());
-                DispatchFailure("play_exception");
+                // 先読みの失敗は、再生中のクリップの失敗にしない
+                if (_preloadPath != null && _preloadPath == path) HandleError(player == _playerA ? 0 : 1, "play_exception");
+                else DispatchFailure("play_exception");
             }
         }
 
         public void StopBoth()
         {
+            _playGeneration++;
             _expectPlaying = false;
             _stallTimer.Stop();
             _endGuardTimer.Stop();

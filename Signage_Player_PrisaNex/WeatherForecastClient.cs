@@ -192,7 +192,7 @@ public sealed class WeatherForecastClient
         hoursCount = Math.Max(0, Math.Min(24, hoursCount));
         forecastDays = Math.Max(1, Math.Min(7, forecastDays));
 
-        var key = (place.Trim().ToLowerInvariant());
+        var key = (place.Trim().ToLowerInvariant()) + "|" + hoursCount + "|" + forecastDays;
         if (_cache.TryGetValue(key, out var ce))
         {
             var age = (DateTime.UtcNow - ce.FetchedAtUtc).TotalSeconds;
