@@ -92,7 +92,7 @@ namespace SignageAgentPrisaNex
             }
         }
 
-        public static (double freeGB, double freePercent) GetDiskFreeSpace(string driveLetter = "C")
+        public static (double? freeGB, double? freePercent) GetDiskFreeSpace(string driveLetter = "C")
         {
             try
             {
@@ -106,7 +106,8 @@ namespace SignageAgentPrisaNex
                 }
             }
             catch { }
-            return (0, 0);
+            // 取れないときは 0（満杯）ではなく不明（null）を返す
+            return (null, null);
         }
     }
 
@@ -117,8 +118,8 @@ namespace SignageAgentPrisaNex
         public double MemoryUsage { get; set; }
         public bool NetworkAvailable { get; set; }
         public string PowerStatus { get; set; } = string.Empty;
-        public double DiskFreeGB { get; set; }
-        public double DiskFreePercent { get; set; }
+        public double? DiskFreeGB { get; set; }
+        public double? DiskFreePercent { get; set; }
         public int? Brightness { get; set; }
         public int? Volume { get; set; }
     }

@@ -97,6 +97,12 @@ namespace SignageAgentPrisaNex.Tests
         }
 
         [Fact]
+        public void DiskOfAMissingDriveIsUnknownNotFull()
+        {
+            Assert.Equal(((double?)null, (double?)null), SystemInfoHelper.GetDiskFreeSpace("Q"));
+        }
+
+        [Fact]
         public void NothingIsPostedWithoutDeviceId()
         {
             Environment.SetEnvironmentVariable("DEVICE_ID", null);
